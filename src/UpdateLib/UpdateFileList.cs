@@ -1,4 +1,5 @@
 using MiscLib.Encryption;
+using MiscLib.Update;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -303,12 +304,12 @@ namespace UpdateLib
 
         public void Save()
         {
-            Save(Path.Combine(BaseDirectory, "updater.xml"));
+            Save(UpdatePathFileName);
         }
 
         public void Save(string filename)
         {
-            DataDoc.Save(UpdatePathFileName);
+            DataDoc.Save(filename);
         }
 
         public static bool UpdateFileVersion(string updaterFilePath, string filename, Version version)

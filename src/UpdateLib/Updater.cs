@@ -437,6 +437,19 @@ namespace UpdateLib
 		}
 	}
 
+	public delegate void ExceptionEventHandler(object sender, ExceptionEventArgs e);
+	public delegate void FilesCheckedEventHandler(object sender, UpdateFilesEventArgs e);
+	public delegate void DownloadEventHandler(object sender, DownloadEventArgs e);
+	public delegate void DownloadingFileEventHandler(object sender, DownloadingFileEventArgs e);
+
+	public enum DownloadingFileState {
+		Start,
+		Progress,
+		Done,
+		InvalidHash,
+		Error
+	}
+
 	public class ExceptionEventArgs : EventArgs
 	{
 		private readonly Exception exception;

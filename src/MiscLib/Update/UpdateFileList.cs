@@ -305,12 +305,12 @@ namespace MiscLib.Update
 
         public void Save()
         {
-            Save(Path.Combine(BaseDirectory, "updater.xml"));
+            Save(UpdatePathFileName);
         }
 
         public void Save(string filename)
         {
-            DataDoc.Save(UpdatePathFileName);
+            DataDoc.Save(filename);
         }
 
         public static bool UpdateFileVersion(string updaterFilePath, string filename, Version version)

@@ -1,0 +1,11 @@
+namespace MiscLib.Update
+{
+    public enum UpdateCheckResult
+    {
+        VersionEqual,
+        EntryVersionHigher,
+        EntryVersionLower,
+        MissingVersionInfo,
+        ReadError
+    }
+}
