@@ -205,6 +205,8 @@ namespace UpdateLib
 		{
 			WebClient Client = new WebClient();
 			Client.BaseAddress = BaseLocation;
+			if(WebProxy != null)
+				Client.Proxy = WebProxy;
 			try {
 				while(!StopChecker) {
 					OnLog(ColorOK,
@@ -322,7 +324,7 @@ namespace UpdateLib
 			OnDownloadingFile(Entry, DownloadingFileState.Start);
 			string updPath = Path.Combine(Path.Combine(BaseDirectory,
 													   UpdaterDownloadDir),
-										  Entry.FileName).Replace('/', '\\');
+										  Entry.FileName).Replace('/', Path.DirectorySeparatorChar);
 			//kontrola cesty
 			if(!Directory.Exists(Path.GetDirectoryName(updPath))) {
 				try {
