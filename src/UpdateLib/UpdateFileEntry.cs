@@ -163,8 +163,8 @@ namespace UpdateLib
                 // no version information embedded in file so predict as best we can
                 fileVersionAvailable = false;
                 if (fileMD5Hash != MD5hash)
-                    fileVersion = new Version(Version.Major, Version.Minor, Version.Build,
-                        Version.Revision + 1);
+                    fileVersion = new Version(Version.Major, Version.Minor, Math.Max(Version.Build, 0),
+                        Math.Max(Version.Revision, 0) + 1);
                 else
                     fileVersion = this.Version;
             }

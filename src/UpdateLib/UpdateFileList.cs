@@ -13,6 +13,7 @@ namespace UpdateLib
         private UpdateFileList currentList;
         private string _UpdateDirectory;
         private string _UpdateFileName;
+        private string _UpdaterData;
 
         public UpdateFileList(string UpdatePathFileName)
         {
@@ -27,6 +28,7 @@ namespace UpdateLib
         {
             _UpdateDirectory = Path.GetDirectoryName(updaterFileName);
             this.UpdateFileName = Path.GetFileName(updaterFileName);
+            _UpdaterData = UpdaterData;
 
             currentList = new UpdateFileList(updaterFileName);
 
@@ -120,7 +122,10 @@ namespace UpdateLib
                 {
                     XmlDocument updateFile = new XmlDocument();
 
-                    updateFile.Load(Path.Combine(_UpdateDirectory, _UpdateFileName));
+                    if (_UpdaterData != null)
+                        updateFile.LoadXml(_UpdaterData);
+                    else
+                        updateFile.Load(Path.Combine(_UpdateDirectory, _UpdateFileName));
 
                     foreach (XmlElement fileDetail in updateFile.GetElementsByTagName("File"))
                     {

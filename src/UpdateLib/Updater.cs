@@ -253,33 +253,44 @@ namespace UpdateLib
 						Path.Combine(
 								Path.Combine(BaseDirectory, UpdaterDownloadDir),
 								UpdaterFile);
-					if(dirOkToWrite) {
-						StreamWriter sw = new StreamWriter(updaterPathToWrite);
-						sw.Write(xml);
-						sw.Close();
-					}
-
-
 					UpdateFileEntry[] toDownload = new UpdateFileEntry[0];
-					if(!StopChecker) {
-						UpdateFileList Files =
-							new UpdateFileList(updaterPathToWrite);
-						OnLog(ColorOK,
-							  string.Format(
-									  "[Updater] BeforeFilesCheck Count={0}\n",
-									  Files.Count));
-						OnBeforeFilesCheck(Files.ToArray());
-						//porovnam stav na disku a zkontroluji jak to tam vypada
-						toDownload = Files.CheckFiles();
-						foreach(UpdateFileEntry file in Files.ToArray()) {
-							OnLog(ColorOK,
-								  string.Format("[Updater] {0}\n", file));
+					try {
+						if(dirOkToWrite) {
+							StreamWriter sw = new StreamWriter(updaterPathToWrite);
+							sw.Write(xml);
+							sw.Close();
 						}
-						OnLog(ColorOK,
-							  string.Format(
-									  "[Updater] AfterFilesCheck Count={0}\n",
-									  toDownload.Length));
-						OnAfterFilesCheck(toDownload);
+
+
+						if(!StopChecker) {
+							UpdateFileList Files =
+								new UpdateFileList(updaterPathToWrite);
+							OnLog(ColorOK,
+								  string.Format(
+										  "[Updater] BeforeFilesCheck Count={0}\n",
+										  Files.Count));
+							OnBeforeFilesCheck(Files.ToArray());
+							//porovnam stav na disku a zkontroluji jak to tam vypada
+							toDownload = Files.CheckFiles();
+							foreach(UpdateFileEntry file in Files.ToArray()) {
+								OnLog(ColorOK,
+									  string.Format("[Updater] {0}\n", file));
+							}
+							OnLog(ColorOK,
+								  string.Format(
+										  "[Updater] AfterFilesCheck Count={0}\n",
+										  toDownload.Length));
+							OnAfterFilesCheck(toDownload);
+						}
+					} catch(ThreadAbortException) {
+						throw;
+					} catch(Exception e) {
+						OnLog(ColorERR,
+							  "[Updater] UpdateFileList Ex=" + e.Message +
+							  "\n");
+						OnException(e);
+						Wait(new TimeSpan(0, 1, 0));
+						continue;
 					}
 
 					//nasleduje pripadny downalod
@@ -326,6 +337,11 @@ namespace UpdateLib
 													   UpdaterDownloadDir),
 										  Entry.FileName).Replace('/', Path.DirectorySeparatorChar);
 			//kontrola cesty
+			string updDir = Path.GetFullPath(Path.Combine(BaseDirectory, UpdaterDownloadDir)) + Path.DirectorySeparatorChar;
+			if(!Path.GetFullPath(updPath).StartsWith(updDir, StringComparison.Ordinal)) {
+				OnDownloadingFile(Entry, new ArgumentException("File outside " + updDir + ": " + Entry.FileName));
+				return false;
+			}
 			if(!Directory.Exists(Path.GetDirectoryName(updPath))) {
 				try {
 					Directory.CreateDirectory(Path.GetDirectoryName(updPath));

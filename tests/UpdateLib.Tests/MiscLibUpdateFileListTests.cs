@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace MiscLib.Update.Tests
@@ -12,7 +13,7 @@ namespace MiscLib.Update.Tests
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             File.WriteAllText(Path.Combine(dir, "a.txt"), "hello");
             string listPath = Path.Combine(dir, "files.xml");
-            File.WriteAllText(listPath, "<FileListDetails />");
+            File.WriteAllText(listPath, "<FileListDetails><File FilePath=\"a.txt\" FileSize=\"1\" FileMD5=\"00\" FileVersion=\"1.0\" /></FileListDetails>");
 
             Assert.True(UpdateFileList.UpdateFileVersion(listPath, "a.txt", new Version(1, 2, 3, 4)));
             UpdateFileList list = new UpdateFileList(listPath);
@@ -21,6 +22,11 @@ namespace MiscLib.Update.Tests
             Assert.Equal(5, a.Size);
             Assert.Equal(new Version(1, 2, 3, 4), a.Version);
             Assert.Empty(list.CheckFiles());
+            Assert.Equal(new[] { "b.txt" }, new UpdateFileList(listPath,
+                "<FileListDetails>" +
+                "<File FilePath=\"a.txt\" FileSize=\"5\" FileMD5=\"5d41402abc4b2a76b9719d911017c592\" FileVersion=\"\" />" +
+                "<File FilePath=\"b.txt\" FileSize=\"1\" FileMD5=\"00\" FileVersion=\"\" />" +
+                "</FileListDetails>").CheckFiles().Select(e => e.FileName));
 
             list.Remove(a);
             list.Save(Path.Combine(dir, "other.xml"));

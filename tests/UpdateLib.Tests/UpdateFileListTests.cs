@@ -68,6 +68,12 @@ namespace UpdateLib.Tests
                 new UpdateFileList(listPath).CheckFiles().Select(e => e.FileName));
             Assert.Equal(new[] { "missing.txt", "plain.txt", "newer.dll" },
                 new UpdateFileList(listPath, null).CheckFiles().Select(e => e.FileName));
+            Assert.Equal(new[] { "extra.txt" },
+                new UpdateFileList(listPath,
+                    "<FileListDetails>" +
+                    "<File FilePath=\"plain.txt\" FileSize=\"5\" FileMD5=\"" + MD5.ComputeFromFile(Path.Combine(dir, "plain.txt")) + "\" FileVersion=\"\" />" +
+                    "<File FilePath=\"extra.txt\" FileSize=\"1\" FileMD5=\"00\" FileVersion=\"\" />" +
+                    "</FileListDetails>").CheckFiles().Select(e => e.FileName));
         }
 
         [Fact]
@@ -85,6 +91,11 @@ namespace UpdateLib.Tests
             Assert.True(entry.Update(dir));
             Assert.Equal(new Version(0, 0, 0, 2), entry.Version);
             Assert.Equal("FN=a.txt Ver=0.0.0.2 MD5=5d41402abc4b2a76b9719d911017c592 Size=5 CurrVer=", entry.ToString());
+
+            entry.Version = new Version(1, 0);
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "changed");
+            Assert.True(entry.Update(dir));
+            Assert.Equal(new Version(1, 0, 0, 1), entry.Version);
 
             entry.FileName = "lib.dll";
             Assert.True(entry.Update(dir));

@@ -155,10 +155,18 @@ namespace UpdateLib.Tests
             using (FolderServer server = new FolderServer("127.0.0.1"))
             {
                 Publish(server, false);
-                string baseDirectory = NewDirectory();
+                // last, an entry that leads out of the Updater folder
+                server.Add("outside.txt", "x");
+                string list = Path.Combine(server.Folder, Updater.UpdaterFile);
+                File.WriteAllText(list, File.ReadAllText(list).Replace("</FileListDetails>",
+                    "<File FilePath=\"../outside.txt\" FileSize=\"1\" FileMD5=\"9dd4e461268c8034f5c8564e155c67a6\" FileVersion=\"\" /></FileListDetails>"));
+                string root = NewDirectory();
+                string baseDirectory = Path.Combine(root, "app");
                 Updater updater = new Updater(server.Url, baseDirectory);
                 ManualResetEvent done = new ManualResetEvent(false);
-                bool ok = false;
+                bool ok = true;
+                List<string> states = new List<string>();
+                updater.DownloadingFile += (sender, e) => states.Add(e.FileEntry.FileName + " " + e.State);
                 updater.BeforeDownload += (sender, e) =>
                 {
                     foreach (UpdateFileEntry entry in e.Files)
@@ -174,25 +182,35 @@ namespace UpdateLib.Tests
                 Assert.True(done.WaitOne(Timeout));
                 updater.Close();
 
-                Assert.True(ok);
+                Assert.False(ok);
                 Assert.Equal("hello", File.ReadAllText(Path.Combine(baseDirectory, "a.txt")));
                 Assert.Equal("world", File.ReadAllText(Path.Combine(baseDirectory, "sub", "b.txt")));
+                Assert.Equal("../outside.txt Error", states.Last());
+                Assert.Empty(Directory.GetFiles(root));
+                Assert.False(File.Exists(Path.Combine(baseDirectory, "outside.txt")));
             }
         }
 
         [Fact]
-        public async Task UnreachableListRaisesExceptionAndCloseStops()
+        public async Task UnreachableOrMalformedListRaisesExceptionAndCloseStops()
         {
-            Updater updater = new Updater("http://127.0.0.1:" + FolderServer.FreePort() + "/", NewDirectory());
-            ManualResetEvent raised = new ManualResetEvent(false);
-            List<Color> colors = new List<Color>();
-            updater.Event_ColorLog += (color, text) => colors.Add(color);
-            updater.Exception += (sender, e) => raised.Set();
-            updater.StartUpdate();
-            Assert.True(raised.WaitOne(Timeout));
-            Task close = Task.Run(() => updater.Close());
-            Assert.Same(close, await Task.WhenAny(close, Task.Delay(Timeout)));
-            Assert.Contains(Color.Red, colors);
+            using (FolderServer server = new FolderServer("127.0.0.1"))
+            {
+                server.Add(Updater.UpdaterFile, "<FileListDetails>");
+                foreach (string location in new[] { "http://127.0.0.1:" + FolderServer.FreePort() + "/", server.Url })
+                {
+                    Updater updater = new Updater(location, NewDirectory());
+                    ManualResetEvent raised = new ManualResetEvent(false);
+                    List<Color> colors = new List<Color>();
+                    updater.Event_ColorLog += (color, text) => colors.Add(color);
+                    updater.Exception += (sender, e) => raised.Set();
+                    updater.StartUpdate();
+                    Assert.True(raised.WaitOne(Timeout));
+                    Task close = Task.Run(() => updater.Close());
+                    Assert.Same(close, await Task.WhenAny(close, Task.Delay(Timeout)));
+                    Assert.Contains(Color.Red, colors);
+                }
+            }
         }
 
         [Fact]

@@ -169,8 +169,8 @@ namespace MiscLib.Update
                 // no version information embedded in file so predict as best we can
                 fileVersionAvailable = false;
                 if (fileMD5Hash != MD5Hash)
-                    fileVersion = new Version(Version.Major, Version.Minor, Version.Build,
-                        Version.Revision + 1);
+                    fileVersion = new Version(Version.Major, Version.Minor, Math.Max(Version.Build, 0),
+                        Math.Max(Version.Revision, 0) + 1);
                 else
                     fileVersion = this.Version;
             }

@@ -11,6 +11,7 @@ namespace MiscLib.Update
     {
         private string _UpdateDirectory;
         private string _UpdateFileName;
+        private string _UpdaterData;
         private UpdateFileList FileList;
         private List<UpdateFileEntry> ListFileEntry = new List<UpdateFileEntry>();
 
@@ -27,6 +28,7 @@ namespace MiscLib.Update
         {
             _UpdateDirectory = Path.GetDirectoryName(updaterFileName);
             this.UpdateFileName = Path.GetFileName(updaterFileName);
+            _UpdaterData = UpdaterData;
 
             FileList = new UpdateFileList(updaterFileName);
 
@@ -120,7 +122,10 @@ namespace MiscLib.Update
                 {
                     XmlDocument updateFile = new XmlDocument();
 
-                    updateFile.Load(Path.Combine(_UpdateDirectory, _UpdateFileName));
+                    if (_UpdaterData != null)
+                        updateFile.LoadXml(_UpdaterData);
+                    else
+                        updateFile.Load(Path.Combine(_UpdateDirectory, _UpdateFileName));
 
                     foreach (XmlElement fileDetail in updateFile.GetElementsByTagName("File"))
                     {
