@@ -12,14 +12,14 @@ namespace MiscLib.Update
         private string _UpdateDirectory;
         private string _UpdateFileName;
         private string _UpdaterData;
-        private UpdateFileList FileList;
-        private List<UpdateFileEntry> ListFileEntry = new List<UpdateFileEntry>();
+        private UpdateFileList currentList;
+        private List<UpdateFileEntry> files = new List<UpdateFileEntry>();
 
         public UpdateFileList(string UpdatePathFileName)
         {
             _UpdateDirectory = Path.GetDirectoryName(UpdatePathFileName);
             _UpdateFileName = Path.GetFileName(UpdatePathFileName);
-            FileList = null;
+            currentList = null;
 
             ParseUpdateFile();
         }
@@ -30,7 +30,7 @@ namespace MiscLib.Update
             this.UpdateFileName = Path.GetFileName(updaterFileName);
             _UpdaterData = UpdaterData;
 
-            FileList = new UpdateFileList(updaterFileName);
+            currentList = new UpdateFileList(updaterFileName);
 
             ParseUpdateFile();
         }
@@ -76,7 +76,7 @@ namespace MiscLib.Update
         {
             get
             {
-                return ListFileEntry.Count;
+                return files.Count;
             }
         }
 
@@ -84,7 +84,7 @@ namespace MiscLib.Update
         {
             get
             {
-                return ListFileEntry[index];
+                return files[index];
             }
         }
 
@@ -95,9 +95,9 @@ namespace MiscLib.Update
 
             int index = FindEntryIndex(entry.FileName);
             if (index < 0)
-                ListFileEntry.Add(entry);
+                files.Add(entry);
             else
-                ListFileEntry[index] = entry;
+                files[index] = entry;
         }
 
         public bool Remove(UpdateFileEntry entry)
@@ -105,17 +105,17 @@ namespace MiscLib.Update
             if (entry == null)
                 throw new ArgumentNullException("UpdateFileEntry cannot be null");
 
-            return ListFileEntry.Remove(entry);
+            return files.Remove(entry);
         }
 
         public UpdateFileEntry[] ToArray()
         {
-            return ListFileEntry.ToArray();
+            return files.ToArray();
         }
 
         protected void ParseUpdateFile()
         {
-            ListFileEntry.Clear();
+            files.Clear();
 
             {
                 if (_UpdateFileName != null)
@@ -130,7 +130,6 @@ namespace MiscLib.Update
                     foreach (XmlElement fileDetail in updateFile.GetElementsByTagName("File"))
                     {
                         string filePath = fileDetail.GetAttribute("FilePath").ToString();
-                        string fullPath = Path.Combine(Path.GetDirectoryName(UpdatePathFileName), filePath);
                         string fileSize = fileDetail.GetAttribute("FileSize").ToString();
                         string fileMD5 = fileDetail.GetAttribute("FileMD5").ToString();
                         string fileVersion = fileDetail.GetAttribute("FileVersion").ToString();
@@ -172,7 +171,7 @@ namespace MiscLib.Update
                         }
 
                         if (!entryInvalid)
-                            ListFileEntry.Add(entry);
+                            files.Add(entry);
                     }
                 }
             }
@@ -180,7 +179,7 @@ namespace MiscLib.Update
 
         public void FileListUpdate()
         {
-            foreach (UpdateFileEntry entry in ListFileEntry)
+            foreach (UpdateFileEntry entry in files)
             {
                 entry.Update(BaseDirectory);
             }
@@ -218,10 +217,10 @@ namespace MiscLib.Update
                 {
                     return UpdateCheckResult.ReadError;
                 }
-            else if (FileList != null)
+            else if (currentList != null)
             {
                 // get the version of file from FileList file
-                UpdateFileEntry listEntry = FileList.FindEntry(FileEntry.FileName);
+                UpdateFileEntry listEntry = currentList.FindEntry(FileEntry.FileName);
                 if (listEntry != null)
                     filever = listEntry.Version.ToString();
                 else filever = "0.0.0.0";
@@ -254,7 +253,7 @@ namespace MiscLib.Update
         {
             List<UpdateFileEntry> updateList = new List<UpdateFileEntry>();
 
-            foreach (UpdateFileEntry entry in ListFileEntry)
+            foreach (UpdateFileEntry entry in files)
             {
                 UpdateCheckResult result = CheckEntry(entry);
 
@@ -289,7 +288,7 @@ namespace MiscLib.Update
                 xmlDoc.CreateXmlDeclaration("1.0", "utf-8", "yes");
                 xmlDoc.AppendChild(xmlDoc.CreateElement("FileListDetails"));
 
-                foreach (UpdateFileEntry entry in this.ListFileEntry)
+                foreach (UpdateFileEntry entry in this.files)
                 {
                     XmlElement nodeFile = xmlDoc.CreateElement("File");
                     nodeFile.SetAttribute("FilePath", entry.FileName);
@@ -366,7 +365,7 @@ namespace MiscLib.Update
 
         public IEnumerator<UpdateFileEntry> GetEnumerator()
         {
-            return ListFileEntry.GetEnumerator();
+            return files.GetEnumerator();
         }
 
         #endregion
@@ -375,7 +374,7 @@ namespace MiscLib.Update
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return ListFileEntry.GetEnumerator();
+            return files.GetEnumerator();
         }
 
         #endregion
