@@ -51,7 +51,7 @@ namespace UpdateLib
         {
             get
             {
-                return ((XmlDocument)DataDoc).OuterXml.Length;
+                return DataDoc.OuterXml.Length;
             }
         }
 
@@ -129,10 +129,10 @@ namespace UpdateLib
 
                     foreach (XmlElement fileDetail in updateFile.GetElementsByTagName("File"))
                     {
-                        string filePath = fileDetail.GetAttribute("FilePath").ToString();
-                        string fileSize = fileDetail.GetAttribute("FileSize").ToString();
+                        string filePath = fileDetail.GetAttribute("FilePath");
+                        string fileSize = fileDetail.GetAttribute("FileSize");
                         string fileMD5 = fileDetail.GetAttribute("FileMD5").ToString();
-                        string fileVersion = fileDetail.GetAttribute("FileVersion").ToString();
+                        string fileVersion = fileDetail.GetAttribute("FileVersion");
                         bool fileRun = false;
                         try
                         {
@@ -144,7 +144,7 @@ namespace UpdateLib
                         string fileGuid = "";
                         try
                         {
-                            fileGuid = fileDetail.GetAttribute("FileGuid").ToString();
+                            fileGuid = fileDetail.GetAttribute("FileGuid");
                         }
                         catch (Exception)
                         {
@@ -157,7 +157,7 @@ namespace UpdateLib
                         try
                         {
                             entry.FileName = filePath;
-                            entry.Version = fileVersion.Length == 0 ? new Version("0.0.0.0") : new Version(fileDetail.GetAttribute("FileVersion").ToString());
+                            entry.Version = fileVersion.Length == 0 ? new Version("0.0.0.0") : new Version(fileVersion);
                             entry.MD5hash = fileMD5;
                             entry.Size = Convert.ToUInt32(fileSize);
                             entry.UpdateImmediately = false;
@@ -299,7 +299,7 @@ namespace UpdateLib
                         nodeFile.SetAttribute("FileRun", entry.Run.ToString());
                     if (entry.Guid != null)
                         if (entry.Guid.Length > 0)
-                            nodeFile.SetAttribute("FileGuid", entry.Guid.ToString());
+                            nodeFile.SetAttribute("FileGuid", entry.Guid);
                     xmlDoc.DocumentElement.AppendChild(nodeFile);
                 }
 
