@@ -1,12 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Threading;
 using MiscLib.Encryption;
 using MiscLib.FileLogs;
-using Application = System.Windows.Forms.Application;
 
 namespace UpdateLib
 {
@@ -71,10 +69,10 @@ namespace UpdateLib
 		public event DownloadEventHandler AfterDownload;
 		public event DownloadingFileEventHandler DownloadingFile;
 
-		protected virtual void OnLog(Color CC, string TT)
+		protected virtual void OnLog(Color color, string text)
 		{
 			if(Event_ColorLog != null)
-				Event_ColorLog(CC, TT);
+				Event_ColorLog(color, text);
 		}
 
 		protected virtual void OnException(Exception exception)
@@ -211,7 +209,7 @@ namespace UpdateLib
 				while(!StopChecker) {
 					OnLog(ColorOK,
 						  "[Updater] BefforeUpdateFileList from " + baseLocation +
-						  "updater.xml" + "\n");
+						  UpdaterFile + "\n");
 					OnBeforeUpdateFileList();
 					string xml;
 					try {
@@ -330,7 +328,7 @@ namespace UpdateLib
 		//vraci zda byl soubor stazen
 		protected bool DownloadFile(WebClient Client, UpdateFileEntry Entry)
 		{
-			Stream vzd = null;
+			Stream remote = null;
 			FileStream loc = null;
 			OnDownloadingFile(Entry, DownloadingFileState.Start);
 			string updPath = Path.Combine(Path.Combine(BaseDirectory,
@@ -360,19 +358,19 @@ namespace UpdateLib
 				}
 			}
 			try {
-				vzd = Client.OpenRead(Entry.FileName);
+				remote = Client.OpenRead(Entry.FileName);
 				loc = new FileStream(updPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
 				long done = 0;
-				byte[] bafer = new byte[8192];
-				int r = vzd.Read(bafer, 0, bafer.Length);
+				byte[] buffer = new byte[8192];
+				int r = remote.Read(buffer, 0, buffer.Length);
 				while(!StopChecker && r > 0) {
-					loc.Write(bafer, 0, r);
+					loc.Write(buffer, 0, r);
 					done += r;
 					OnDownloadingFile(Entry,
 									  Convert.ToInt32(
-											  ((double)done / (double)Entry.Size) *
+											  ((double)done / Entry.Size) *
 											  100));
-					r = vzd.Read(bafer, 0, bafer.Length);
+					r = remote.Read(buffer, 0, buffer.Length);
 				}
 				//take si vyradim motani hlavy pri nestihnuti ukoncit thread
 				// a ziskat hash -> 99,99% soubor vsak bude stazen spravne a
@@ -413,8 +411,8 @@ namespace UpdateLib
 				OnDownloadingFile(Entry, e);
 				return false;
 			} finally {
-				if(vzd != null) {
-					vzd.Close();
+				if(remote != null) {
+					remote.Close();
 				}
 				if(loc != null) {
 					loc.Close();

@@ -2,5 +2,5 @@ using System.Drawing;
 
 namespace MiscLib.FileLogs
 {
-    public delegate void Delegate_FLog_ColorLog(Color CC, string TT);
+    public delegate void Delegate_FLog_ColorLog(Color color, string text);
 }
