@@ -131,7 +131,7 @@ namespace UpdateLib
                     {
                         string filePath = fileDetail.GetAttribute("FilePath");
                         string fileSize = fileDetail.GetAttribute("FileSize");
-                        string fileMD5 = fileDetail.GetAttribute("FileMD5").ToString();
+                        string fileMD5 = fileDetail.GetAttribute("FileMD5");
                         string fileVersion = fileDetail.GetAttribute("FileVersion");
                         bool fileRun = false;
                         try
